@@ -140,9 +140,7 @@ namespace IxviTra.Adapter.Scan.Interface
                 SetLog(logModel);
 
                 LogHelper.LogError(ex, LogCatagories.ScanLogger);
-                // Start reports 1 even when it failed, so callers cannot tell failure from success
-                // by the return value.
-                return 1;
+                return 0;
             }
         }
 
@@ -291,8 +289,7 @@ namespace IxviTra.Adapter.Scan.Interface
         protected void SetLog(LogModel model, LogCatagories catagories = LogCatagories.NoCatagory)
         {
             SetLog(model);
-            // The catagories argument is ignored; ErrorMsg is always logged under ScanLogger.
-            LogHelper.LogInfo(model.ErrorMsg, LogCatagories.ScanLogger);
+            LogHelper.LogInfo(model.ErrorMsg, catagories);
         }
 
        
