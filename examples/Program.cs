@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Threading;
 using IL.Common;
 using IxviTra.Adapter.Scan.Interface;
+using NHapi.Base.Parser;
 
 namespace ScanHost
 {
@@ -44,6 +45,13 @@ namespace ScanHost
                 Thread.Sleep(3500);
                 scanner.Stop();
             }
+
+            var message = new PipeParser().Parse("MSH|^~\\&|ScanHost|Clinic|IxviTra|Hospital|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ADT^A01|MSG0001|P|2.4\rPID|1||12345||Doe^John");
+            var messageSender = new MessageSender();
+            messageSender.OnMessageSending += (sender, e) => Console.WriteLine("sending {0} {1}:\n{2}", e.MessageType, e.MessageID, e.MessageContent.Replace('\r', '\n'));
+            messageSender.OnMessageRecived += (sender, e) => Console.WriteLine("received {0} {1}:\n{2}", e.Object.GetType().Name, e.MessageID, e.MessageContent.Replace('\r', '\n'));
+            messageSender.OnMessageReciveError += (sender, e) => Console.WriteLine("failed {0}: {1}", e.MessageID, e.MessageContent);
+            messageSender.SendMessage(message);
         }
     }
 }

@@ -1,7 +1,12 @@
 using System;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
+using System.IO;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
+using System.Threading;
+using NHapi.Base.Model;
 
 namespace IxviTra.Adapter.Scan.Interface
 {
@@ -98,14 +103,70 @@ namespace IxviTra.Adapter.Scan.Interface
         private void MessageReciveError<T>(object m)
         {
             var args = m as MessageArgs;
-            // The handlers are called without a null check, so this throws NullReferenceException
-            // if nobody subscribed; m must be a MessageArgs or null is passed on.
-            OnMessageReciveError(null, args);
+            if (OnMessageReciveError != null)
+                OnMessageReciveError(null, args);
         }
         private void MessageRecived<T>(object m)
         {
             var args = m as MessageArgs;
-            OnMessageRecived(null, args);
+            if (OnMessageRecived != null)
+                OnMessageRecived(null, args);
+        }
+        /// <summary>
+        /// 发送消息：以MLLP帧发往SocketClientInfo的地址和端口，失败时重发ErrorRepeatCount次
+        /// </summary>
+        /// <typeparam name="T"></typeparam>
+        /// <param name="message"></param>
+        public void SendMessage<T>(T message) where T : IMessage
+        {
+            var args = new MessageArgs { MessageID = Guid.NewGuid().ToString(), MessageType = typeof(T).Name, MessageContent = parser.Encode(message), EventOfTime = DateTime.Now, Object = message };
+            if (OnMessageSending != null)
+                OnMessageSending(this, args);
+            var result = new MessageArgs { MessageID = args.MessageID, MessageType = args.MessageType };
+            ParameterizedThreadStart callback = MessageRecived<T>;
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    using (var client = new TcpClient())
+                    {
+                        client.ReceiveTimeout = SocketClientInfo.ReviceTimeOut;
+                        client.Connect(SocketClientInfo.Address, SocketClientInfo.Port);
+                        var stream = client.GetStream();
+                        var frame = Encoding.UTF8.GetBytes("\x0B" + args.MessageContent + "\x1C\r");
+                        stream.Write(frame, 0, frame.Length);
+                        //读取回复直到结束符
+                        var reply = new MemoryStream();
+                        var buffer = new byte[SocketClientInfo.BufferSize];
+                        int count;
+                        do
+                        {
+                            count = stream.Read(buffer, 0, buffer.Length);
+                            if (count == 0)
+                                throw new IOException("连接已关闭，未收到回复");
+                            reply.Write(buffer, 0, count);
+                        } while (Array.IndexOf(buffer, (byte)0x1C, 0, count) < 0);
+                        result.MessageContent = Encoding.UTF8.GetString(reply.ToArray()).Trim('\x0B', '\x1C', '\r');
+                        result.Object = parser.Parse(result.MessageContent);
+                    }
+                    break;
+                }
+                catch (Exception ex)
+                {
+                    if (attempt >= SocketClientInfo.ErrorRepeatCount)
+                    {
+                        result.MessageContent = ex.Message;
+                        callback = MessageReciveError<T>;
+                        break;
+                    }
+                    Thread.Sleep(SocketClientInfo.ErrorSleepMSecodes);
+                }
+            }
+            result.EventOfTime = DateTime.Now;
+            if (ReciveAync)
+                new Thread(callback) { IsBackground = true }.Start(result);
+            else
+                callback(result);
         }
     }
     #endregion
