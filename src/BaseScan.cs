@@ -41,6 +41,11 @@ namespace IxviTra.Adapter.Scan.Interface
         private Timer timer = new Timer();
 
         /// <summary>
+        /// Stop、Dispose与扫描结束时的重启共用此锁
+        /// </summary>
+        private readonly object timerLock = new object();
+
+        /// <summary>
         /// 构造函数
         /// </summary>
         public BaseScan()
@@ -117,16 +122,19 @@ namespace IxviTra.Adapter.Scan.Interface
                           }
                           finally
                           {
-                              // After Stop sets timer to null this line throws inside the handler,
-                              // since the handler reads the field rather than a local copy.
-                              timer.Start(); //启动事件
+                              // Stop or Dispose may have closed the timer during the run.
+                              lock (timerLock)
+                              {
+                                  if (timer != null)
+                                      timer.Start(); //启动事件
+                              }
                           }
                       });
                     timer.Start(); //启动事件
                 }
                 else
                 {
-                    // Only reached after Stop has nulled the timer; a stopped scanner cannot be
+                    // Only reached after Stop or Dispose has nulled the timer; a stopped scanner cannot be
                     // restarted.
                     return 0;
                 }
@@ -159,10 +167,13 @@ namespace IxviTra.Adapter.Scan.Interface
                 logModel.Message = "停止服务";
                 SetLog(logModel);
 
-                timer.Stop();
-                // Close disposes the timer, which raises Disposed and so calls OnStop.
-                timer.Close();
-                timer = null;
+                lock (timerLock)
+                {
+                    timer.Stop();
+                    // Close disposes the timer, which raises Disposed and so calls OnStop.
+                    timer.Close();
+                    timer = null;
+                }
             }
             return 1;
         }
@@ -251,8 +262,12 @@ namespace IxviTra.Adapter.Scan.Interface
         /// </summary>
         public void Dispose()
         {
-            if (timer != null)
-                timer.Close();
+            lock (timerLock)
+            {
+                if (timer != null)
+                    timer.Close();
+                timer = null;
+            }
         }
 
         /// <summary>
@@ -289,7 +304,7 @@ namespace IxviTra.Adapter.Scan.Interface
         protected void SetLog(LogModel model, LogCatagories catagories = LogCatagories.NoCatagory)
         {
             SetLog(model);
-            LogHelper.LogInfo(model.ErrorMsg, catagories);
+            LogHelper.LogInfo(model.Message, catagories);
         }
 
        

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using IL.Common;
 using IxviTra.Adapter.Scan.Interface;
@@ -14,6 +15,8 @@ namespace IxviTra.Adapter.Scan.Interface.Tests
         public DateTime Now = new DateTime(2026, 3, 5);
         public DateTime EventTime;
         public readonly ManualResetEventSlim Elapsed = new ManualResetEventSlim();
+        public readonly ManualResetEventSlim Stopped = new ManualResetEventSlim(true);
+        public Thread RunThread;
 
         protected override long OnDo(DateTime dtEventTime, Action<LogModel> SetLog)
         {
@@ -29,7 +32,9 @@ namespace IxviTra.Adapter.Scan.Interface.Tests
 
         protected override void OnElapsed(DateTime elapsedTime)
         {
+            RunThread = Thread.CurrentThread;
             Elapsed.Set();
+            Stopped.Wait(5000);
         }
 
         public void Log(LogModel model, LogCatagories catagories)
@@ -52,13 +57,25 @@ namespace IxviTra.Adapter.Scan.Interface.Tests
             var scan = new TestScan { AddMinusDay = addMinusDay, Interval = 10 };
             var messages = new List<string>();
             scan.MessageLog = (sender, e) => { lock (messages) messages.Add(e.LogModel.Message); };
+            var runErrors = new List<Exception>();
+            EventHandler<FirstChanceExceptionEventArgs> watch = (sender, e) =>
+            {
+                if (Thread.CurrentThread == scan.RunThread && (e.Exception is NullReferenceException || e.Exception is ObjectDisposedException))
+                    lock (runErrors) runErrors.Add(e.Exception);
+            };
 
+            scan.Stopped.Reset();
             Assert.Equal(1, scan.Start());
             Assert.True(scan.Elapsed.Wait(5000));
             Assert.Equal(scan.Now.AddDays(doShift), scan.EventTime);
             Assert.Equal(scan.Now.AddDays(lastShift), scan.LastTime);
 
+            AppDomain.CurrentDomain.FirstChanceException += watch;
             scan.Stop();
+            scan.Stopped.Set();
+            Thread.Sleep(200);
+            AppDomain.CurrentDomain.FirstChanceException -= watch;
+            lock (runErrors) Assert.Empty(runErrors);
             lock (messages) Assert.Contains("停止服务", messages);
             Assert.False(scan.IsRuning);
             Assert.Equal(0, scan.Start());
@@ -84,7 +101,7 @@ namespace IxviTra.Adapter.Scan.Interface.Tests
             try
             {
                 var scan = new TestScan { Interval = 10 };
-                scan.Log(new LogModel { ErrorMsg = "disk full" }, LogCatagories.ScanErrors);
+                scan.Log(new LogModel { Message = "disk full" }, LogCatagories.ScanErrors);
                 scan.MessageLog = (sender, e) => { throw new InvalidOperationException("listener broke"); };
                 scan.Start();
                 Assert.True(scan.Elapsed.Wait(5000));
