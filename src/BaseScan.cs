@@ -108,7 +108,7 @@ namespace IxviTra.Adapter.Scan.Interface
                               var appDate = nowDay;
                               if (this.AddMinusDay)
                                  appDate =  appDate.AddDays(1);
-                              var eventNumber = this.Do(appDate);
+                              this.Do(appDate);
                               if (this.AddMinusDay)
                                   LastTime = nowDay.AddDays(-1);
                               else LastTime = nowDay;
